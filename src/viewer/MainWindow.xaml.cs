@@ -1317,6 +1317,25 @@ namespace EnvisionViewer
             return IntPtr.Zero;
         }
 
+        private void SendCalibrationFinished(IntPtr targetHwnd)
+        {
+            string reply = "CalibrationFinished";
+            IntPtr text = Marshal.StringToHGlobalUni(reply);
+            IntPtr dataPtr = Marshal.AllocHGlobal(Marshal.SizeOf<COPYDATASTRUCT>());
+            try
+            {
+                var data = new COPYDATASTRUCT { dwData = IntPtr.Zero, cbData = reply.Length * 2, lpData = text };
+                Marshal.StructureToPtr(data, dataPtr, false);
+                var ownHwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+                SendMessage(targetHwnd, WM_COPYDATA, ownHwnd, dataPtr);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(dataPtr);
+                Marshal.FreeHGlobal(text);
+            }
+        }
+
         private void HandleIpcMessage(string message, IntPtr sourceHwnd)
         {
             var commandSplit = message.Split('|');
