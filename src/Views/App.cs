@@ -6,6 +6,9 @@ namespace EnvisionViewer
 {
     public class App : System.Windows.Application
     {
+        [STAThread]
+        public static void Main() => new App().Run();
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
