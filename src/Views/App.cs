@@ -17,7 +17,7 @@ namespace EnvisionViewer
             string imagePath = null;
             string configPath = null;
             string mode = "preview";
-            int rotation = 0;
+            int? rotation = null;
             int screenNo = 0;
             bool screenNoExplicit = false;
 
@@ -78,10 +78,10 @@ namespace EnvisionViewer
             // Store target monitor
             window.SetTargetMonitor(target);
 
-            // If rotation is default (0) and config was loaded, apply default 90
-            if (rotation == 0 && e.Args.Length >= 2)
+            // If no rotation was given and config was loaded, apply default 90
+            if (rotation == null && e.Args.Length >= 2)
                 rotation = 90;
-            window.SetRotation(rotation);
+            window.SetRotation(rotation ?? 0);
 
             if (!string.IsNullOrEmpty(imagePath))
                 window.LoadImage(imagePath);

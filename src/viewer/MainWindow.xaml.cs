@@ -1193,7 +1193,7 @@ namespace EnvisionViewer
                 int pixelCount = width * height;
                 byte[] rgbaPixels = new byte[pixelCount * 4];
 
-                // Reorder the source bytes into WPF's Bgra32 layout
+                // Copy the source's B,G,R,A bytes into WPF's Bgra32 layout
                 for (int i = 0; i < pixelCount; i++)
                 {
                     int srcIdx = i * 4;
@@ -1204,10 +1204,10 @@ namespace EnvisionViewer
                     byte r = pixels[srcIdx + 2];
                     byte a = pixels[srcIdx + 3];
 
-                    rgbaPixels[dstIdx + 0] = g; // WPF Bgra32: B
-                    rgbaPixels[dstIdx + 1] = r; // G
-                    rgbaPixels[dstIdx + 2] = a; // R
-                    rgbaPixels[dstIdx + 3] = b; // A
+                    rgbaPixels[dstIdx + 0] = b; // WPF Bgra32: B
+                    rgbaPixels[dstIdx + 1] = g; // G
+                    rgbaPixels[dstIdx + 2] = r; // R
+                    rgbaPixels[dstIdx + 3] = a; // A
                 }
 
                 int stride = width * 4;

@@ -37,10 +37,19 @@ namespace EnvisionViewer
                 while (!token.IsCancellationRequested)
                 {
                     var received = new MemoryStream();
-                    using (var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                    try
                     {
-                        await pipe.WaitForConnectionAsync(token);
-                        await pipe.CopyToAsync(received, token);
+                        using (var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                        {
+                            await pipe.WaitForConnectionAsync(token);
+                            await pipe.CopyToAsync(received, token);
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        // A broken transfer or a busy pipe name: drop it and listen again shortly
+                        await Task.Delay(1000, token);
+                        continue;
                     }
 
                     var bitmap = Decode(received);

@@ -34,6 +34,16 @@ namespace EnvisionViewer.Tests
         }
 
         [Fact]
+        public void Parse_TagRightAfterBrightness_IsNotTakenAsMonitor()
+        {
+            var p = CommandParams.Parse("50,T:123,R:ROTATE_90");
+
+            Assert.Null(p.Monitor);
+            Assert.Equal("123", p.Timestamp);
+            Assert.Equal(90, p.Rotation);
+        }
+
+        [Fact]
         public void Parse_Empty_GivesDefaults()
         {
             var p = CommandParams.Parse("");

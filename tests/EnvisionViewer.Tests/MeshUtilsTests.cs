@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using EnvisionViewer.Models;
 using EnvisionViewer.Rendering;
 using Xunit;
 using Vec2 = EnvisionViewer.Rendering.MeshUtils.Vec2;
@@ -30,6 +31,21 @@ namespace EnvisionViewer.Tests
             AssertAt(130, 200, grid[14]);
             // Centre of the middle row: halfway between the midpoints of the left and right edges
             AssertAt((5 + 120) / 2.0, (120 + 115) / 2.0, grid[7]);
+        }
+
+        [Fact]
+        public void CreateBaseGrid_OffsetOnACorner_MovesOnlyThatPoint()
+        {
+            var tl = new Vec2(0, 0);
+            var config = new ConfigDto { WrapGrid = new WrapGridDto() };
+            config.WrapGrid.OffsetPoints["0"] = new ConfigPointDto { X = 7, Y = -3 };
+
+            var grid = MeshUtils.CreateBaseGrid(config, tl, new Vec2(100, 0), new Vec2(0, 100), new Vec2(100, 100), 2, 2);
+
+            AssertAt(7, -3, grid[0]);
+            AssertAt(50, 0, grid[1]);
+            AssertAt(0, 50, grid[3]);
+            AssertAt(0, 0, tl);
         }
 
         public static IEnumerable<object[]> SourceGrids()

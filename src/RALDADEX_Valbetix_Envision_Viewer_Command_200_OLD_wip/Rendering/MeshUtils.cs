@@ -54,8 +54,7 @@ namespace EnvisionViewer.Rendering
                     if (config?.WrapGrid?.OffsetPoints != null && 
                         config.WrapGrid.OffsetPoints.TryGetValue(pointIndex.ToString(), out var offset))
                     {
-                        p.X += offset.X;
-                        p.Y += offset.Y;
+                        p = new Vec2(p.X + offset.X, p.Y + offset.Y);
                     }
                     points.Add(p);
                     pointIndex++;
@@ -294,11 +293,11 @@ namespace EnvisionViewer.Rendering
             int gridCols = paddedCols;
             int gridRows = paddedRows;
 
-            // Get calibrated corner points from config
-            Vec2 tlCorner = new Vec2(config.Point_0_X, config.Point_0_Y);
-            Vec2 trCorner = new Vec2(config.Point_1_X, config.Point_1_Y);
-            Vec2 blCorner = new Vec2(config.Point_2_X, config.Point_2_Y);
-            Vec2 brCorner = new Vec2(config.Point_3_X, config.Point_3_Y);
+            // Get calibrated corner points from config (without one, the screen's own corners)
+            Vec2 tlCorner = new Vec2(config?.Point_0_X ?? 0, config?.Point_0_Y ?? 0);
+            Vec2 trCorner = new Vec2(config?.Point_1_X ?? screenWidth, config?.Point_1_Y ?? 0);
+            Vec2 blCorner = new Vec2(config?.Point_2_X ?? 0, config?.Point_2_Y ?? screenHeight);
+            Vec2 brCorner = new Vec2(config?.Point_3_X ?? screenWidth, config?.Point_3_Y ?? screenHeight);
             
             // The base grid spans the screen extended by one cell on each side.
             double cellWidth = screenWidth / wrapCols;
@@ -398,8 +397,8 @@ namespace EnvisionViewer.Rendering
                     double u = (double)x / (outStrideX - 1);
                     double v = (double)y / (outStrideY - 1);
                      
-                    if (config.FlipH) u = 1.0 - u;
-                    if (config.FlipV) v = 1.0 - v;
+                    if (config?.FlipH == true) u = 1.0 - u;
+                    if (config?.FlipV == true) v = 1.0 - v;
                     
                     mesh.TextureCoordinates.Add(new Point(u, v));
                 }

@@ -37,12 +37,12 @@ namespace EnvisionViewer.Models
                 idx++;
             }
 
-            // 2) Monitor (optional, integer but NOT a size format like 1920x1080)
+            // 2) Monitor (optional, integer but NOT a size format like 1920x1080 nor a tagged parameter like T:...)
             if (idx < parts.Length)
             {
                 string partTrimmed = parts[idx].Trim();
                 bool isSize = Regex.IsMatch(partTrimmed, @"^\d+x\d+$");
-                if (!isSize)
+                if (!isSize && !partTrimmed.Contains(':'))
                 {
                     if (int.TryParse(partTrimmed, out int mon))
                         result.Monitor = mon;
