@@ -489,8 +489,8 @@ namespace EnvisionViewer.Rendering
                 int n = x.Length - 1;
                 double[] a = new double[n + 1];
                 double[] b = new double[n];
-                double[] d = new double[n + 1];
-                double[] w = new double[n];
+                double[] c = new double[n + 1];
+                double[] d = new double[n];
                 double[] h = new double[n];
 
                 Array.Copy(y, a, n + 1);
@@ -499,10 +499,10 @@ namespace EnvisionViewer.Rendering
                     h[i] = x[i + 1] - x[i];
                 }
 
-                double[] am = new double[n];
+                double[] alpha = new double[n];
                 for (int i = 1; i < n; i++)
                 {
-                    am[i] = (3.0 / h[i]) * (a[i + 1] - a[i]) - (3.0 / h[i - 1]) * (a[i] - a[i - 1]);
+                    alpha[i] = (3.0 / h[i]) * (a[i + 1] - a[i]) - (3.0 / h[i - 1]) * (a[i] - a[i - 1]);
                 }
 
                 double[] l = new double[n + 1];
@@ -517,21 +517,21 @@ namespace EnvisionViewer.Rendering
                 {
                     l[i] = 2.0 * (x[i + 1] - x[i - 1]) - h[i - 1] * mu[i - 1];
                     mu[i] = h[i] / l[i];
-                    z[i] = (am[i] - h[i - 1] * z[i - 1]) / l[i];
+                    z[i] = (alpha[i] - h[i - 1] * z[i - 1]) / l[i];
                 }
 
                 l[n] = 1.0;
                 z[n] = 0.0;
-                d[n] = 0.0;
+                c[n] = 0.0;
 
                 for (int j = n - 1; j >= 0; j--)
                 {
-                    d[j] = z[j] - mu[j] * d[j + 1];
-                    b[j] = (a[j + 1] - a[j]) / h[j] - h[j] * (d[j + 1] + 2.0 * d[j]) / 3.0;
-                    w[j] = (d[j + 1] - d[j]) / (3.0 * h[j]);
+                    c[j] = z[j] - mu[j] * c[j + 1];
+                    b[j] = (a[j + 1] - a[j]) / h[j] - h[j] * (c[j + 1] + 2.0 * c[j]) / 3.0;
+                    d[j] = (c[j + 1] - c[j]) / (3.0 * h[j]);
                 }
 
-                return new NaturalCubicSpline((double[])x.Clone(), a, b, d, w);
+                return new NaturalCubicSpline((double[])x.Clone(), a, b, c, d);
             }
 
             public double Evaluate(double val)
