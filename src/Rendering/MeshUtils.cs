@@ -288,10 +288,6 @@ namespace EnvisionViewer.Rendering
             int padding = 1;
             int paddedCols = wrapCols + padding * 2;
             int paddedRows = wrapRows + padding * 2;
-            
-            // Calculate grid points needed for paddedCols/Rows
-            int gridCols = paddedCols;
-            int gridRows = paddedRows;
 
             // Get calibrated corner points from config (without one, the screen's own corners)
             Vec2 tlCorner = new Vec2(config?.Point_0_X ?? 0, config?.Point_0_Y ?? 0);
@@ -315,13 +311,13 @@ namespace EnvisionViewer.Rendering
                 paddedTrCorner, 
                 paddedBlCorner, 
                 paddedBrCorner, 
-                gridCols, 
-                gridRows
+                paddedCols, 
+                paddedRows
             );
 
             // Adjust config offsets to account for padding
             int configGridPointCols = wrapCols + 1;
-            int paddedPointCols = gridCols + 1;
+            int paddedPointCols = paddedCols + 1;
             
             if (config?.WrapGrid?.OffsetPoints != null)
             {
@@ -348,9 +344,9 @@ namespace EnvisionViewer.Rendering
             }
 
             // Interpolate
-            int bakedStridePoints = (gridCols * baseGridDensity) + 1;
+            int bakedStridePoints = (paddedCols * baseGridDensity) + 1;
             
-            var interpolatedBaseGrid = InterpolateBaseGrid(baseGrid, gridCols, gridRows, baseGridDensity);
+            var interpolatedBaseGrid = InterpolateBaseGrid(baseGrid, paddedCols, paddedRows, baseGridDensity);
 
             // Extract Output Grid (Crop centered)
             // We need a grid of size (wrapCols * density + 1) x (wrapRows * density + 1)
