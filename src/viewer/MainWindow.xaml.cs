@@ -403,9 +403,9 @@ namespace EnvisionViewer
                         if (idxR < cachedFullGrid.Count)
                         {
                             bool isInnerR = ((gx + 1) > 0 && (gx + 1) < width - 1 && gy > 0 && gy < height - 1);
-                            bool isMeshCartridge = isInner && isInnerR;
+                            bool isInnerEdge = isInner && isInnerR;
                             AddOrUpdateLine(ref lineIdx, pt.X, pt.Y, cachedFullGrid[idxR].X, cachedFullGrid[idxR].Y, 
-                                isMeshCartridge ? System.Windows.Media.Colors.Yellow : System.Windows.Media.Colors.Cyan, isMeshCartridge ? 1.0 : 0.5);
+                                isInnerEdge ? System.Windows.Media.Colors.Yellow : System.Windows.Media.Colors.Cyan, isInnerEdge ? 1.0 : 0.5);
                         }
                     }
 
@@ -415,9 +415,9 @@ namespace EnvisionViewer
                         if (idxD < cachedFullGrid.Count)
                         {
                             bool isInnerD = (gx > 0 && gx < width - 1 && (gy + 1) > 0 && (gy + 1) < height - 1);
-                            bool isMeshCartridge = isInner && isInnerD;
+                            bool isInnerEdge = isInner && isInnerD;
                             AddOrUpdateLine(ref lineIdx, pt.X, pt.Y, cachedFullGrid[idxD].X, cachedFullGrid[idxD].Y,
-                                isMeshCartridge ? System.Windows.Media.Colors.Yellow : System.Windows.Media.Colors.Cyan, isMeshCartridge ? 1.0 : 0.5);
+                                isInnerEdge ? System.Windows.Media.Colors.Yellow : System.Windows.Media.Colors.Cyan, isInnerEdge ? 1.0 : 0.5);
                         }
                     }
                 }
