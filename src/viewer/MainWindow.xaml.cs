@@ -969,7 +969,8 @@ namespace EnvisionViewer
         private const int OVERLAY_LAYER = 1; // Overlay
         private readonly GeometryModel3D?[] layerModels = new GeometryModel3D?[LAYER_COUNT];
         private readonly DiffuseMaterial?[] layerMaterials = new DiffuseMaterial?[LAYER_COUNT];
-        private readonly bool[] layerVisible = new bool[LAYER_COUNT]; private System.Windows.Controls.Image[] cornerImages = new System.Windows.Controls.Image[4];
+        private readonly bool[] layerVisible = new bool[LAYER_COUNT];
+        private System.Windows.Controls.Image[] cornerImages = new System.Windows.Controls.Image[4];
         private readonly List<System.Windows.Controls.Image> gridPointImages = new();
         private readonly List<System.Windows.Controls.Image> phantomPointImages = new();
         private readonly List<Line> wireframeLines = new();
